@@ -18,7 +18,7 @@ namespace MsiEngine
         private const int SessionHandle = 1;
 
         private static readonly int FieldSize = 2 * IntPtr.Size;
-        private static readonly IntPtr response = Marshal.AllocHGlobal(4 * 2 * IntPtr.Size);
+        private static readonly IntPtr response = Marshal.AllocHGlobal(4 * FieldSize);
         private static readonly Dictionary<int, string[]> records = new Dictionary<int, string[]>();
         private static int lastHandle = SessionHandle;
         private static string customActionData;

@@ -84,13 +84,6 @@ namespace CustomActions.Tests
             return installRoot;
         }
 
-        private static XmlNamespaceManager Namespaces(XmlDocument manifest)
-        {
-            XmlNamespaceManager namespaces = new XmlNamespaceManager(manifest.NameTable);
-            namespaces.AddNamespace("asmv1", "urn:schemas-microsoft-com:asm.v1");
-            return namespaces;
-        }
-
         [Fact]
         public void ModifyOutlookManifestInstallBacksUpAndAddsCommonControlsOnce()
         {
@@ -108,7 +101,9 @@ namespace CustomActions.Tests
             Assert.Equal(modified, File.ReadAllText(installRoot + "Outlook.exe.manifest"));
             XmlDocument manifest = new XmlDocument();
             manifest.Load(installRoot + "Outlook.exe.manifest");
-            XmlNode identity = manifest.SelectSingleNode("/asmv1:assembly/asmv1:dependency/asmv1:dependentAssembly/asmv1:assemblyIdentity", Namespaces(manifest));
+            XmlNamespaceManager namespaces = new XmlNamespaceManager(manifest.NameTable);
+            namespaces.AddNamespace("asmv1", "urn:schemas-microsoft-com:asm.v1");
+            XmlNode identity = manifest.SelectSingleNode("/asmv1:assembly/asmv1:dependency/asmv1:dependentAssembly/asmv1:assemblyIdentity", namespaces);
             Assert.Equal("Microsoft.Windows.Common-Controls", identity.Attributes["name"].Value);
             Assert.Equal("6.0.0.0", identity.Attributes["version"].Value);
             Assert.Contains("<!--Added by OnePlaceMail for support of msg preview in Outlook-->", modified);

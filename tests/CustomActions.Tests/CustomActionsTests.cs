@@ -125,6 +125,13 @@ namespace CustomActions.Tests
             string restored = File.ReadAllText(installRoot + "Outlook.exe.manifest");
             Assert.DoesNotContain("dependency", restored);
             Assert.DoesNotContain("OnePlaceMail", restored);
+
+            // A dependency that the manifest had before install stays.
+            string withCommonControls = ManifestText.Replace("</assembly>", "  <dependency><dependentAssembly><assemblyIdentity name=\"Microsoft.Windows.Common-Controls\" version=\"6.0.0.0\" /></dependentAssembly></dependency>\n</assembly>");
+            File.WriteAllText(installRoot + "Outlook.exe.manifest", withCommonControls);
+            Run("ModifyOutlookManifestInstall", "ModifyOutlookManifest=true;OutlookVersion=2010", Success);
+            Run("ModifyOutlookManifestUninstall", "OutlookVersion=2010", Success);
+            Assert.Equal(withCommonControls, File.ReadAllText(installRoot + "Outlook.exe.manifest"));
         }
 
         [Fact]

@@ -289,7 +289,7 @@ namespace InstallerFunctions
                     foreach (XmlNode node in list)
                     {
                         string version = CustomActions.GetXmlNodeAttributeValue(node, "version", "");
-                        if (version == "6.0.0.0")
+                        if (version == "6.0.0.0" && (node.ParentNode.ParentNode.PreviousSibling as XmlComment)?.Value == MESSAGE_PREVIEW_COMMENT)
                         {
                             XmlNode saveMe = node.ParentNode.ParentNode;
 

@@ -19,8 +19,8 @@ namespace InstallerFunctions
         {
             session.Log("Begin CustomAction1");
             string dllPath = session.CustomActionData["dllPath"];
-            session.Log(dllPath.ToString());
-            RegAsm("/codebase", dllPath.ToString());
+            session.Log(dllPath);
+            RegAsm("/codebase", dllPath);
             session.Log("End CustomAction1");
 
             return ActionResult.Success;
@@ -31,8 +31,8 @@ namespace InstallerFunctions
         {
             session.Log("Begin CustomAction1 Uninstall");
             string dllPath = session.CustomActionData["dllPath"];
-            session.Log(dllPath.ToString());
-            RegAsm("/u", dllPath.ToString());
+            session.Log(dllPath);
+            RegAsm("/u", dllPath);
             session.Log("End CustomAction1 Uninstall");
 
             return ActionResult.Success;
@@ -98,8 +98,6 @@ namespace InstallerFunctions
                 windir + @"\Framework64\" + RuntimeEnvironment.GetSystemVersion() + @"\regasm.exe"
             };
 
-            string dllname = dllPath; 
-
             foreach(string exePath in exePaths)
             {
                 if (File.Exists(exePath))
@@ -108,7 +106,7 @@ namespace InstallerFunctions
                     ProcessStartInfo psInfo = new ProcessStartInfo
                     {
                         CreateNoWindow = true,
-                        Arguments = string.Format("\"{0}\" {1}", dllname, parameters),
+                        Arguments = string.Format("\"{0}\" {1}", dllPath, parameters),
                         UseShellExecute = false,
                         FileName = exePath, 
                         ErrorDialog = true
@@ -131,12 +129,11 @@ namespace InstallerFunctions
             session.Log("Begin ModifyOutlookManifestInstall");
             bool isUpdateOutlookManifest = true; 
             string updgradeOutlookManifest = session.CustomActionData["ModifyOutlookManifest"];
-            string outlookVersion = session.CustomActionData["OutlookVersion"].ToString();
+            string outlookVersion = session.CustomActionData["OutlookVersion"];
 
-            string s = updgradeOutlookManifest.ToString();
-            session.Log(updgradeOutlookManifest.ToString());
-            session.Log(outlookVersion.ToString());
-            if (s.ToLower() == "false")
+            session.Log(updgradeOutlookManifest);
+            session.Log(outlookVersion);
+            if (updgradeOutlookManifest.ToLower() == "false")
             {
                 isUpdateOutlookManifest = false; 
             }
@@ -185,8 +182,8 @@ namespace InstallerFunctions
         public static ActionResult ModifyOutlookManifestUninstall(Session session)
         {
             session.Log("Begin CustomAction1 Uninstall");
-            string outlookVersion = session.CustomActionData["OutlookVersion"].ToString();
-            session.Log(outlookVersion.ToString());
+            string outlookVersion = session.CustomActionData["OutlookVersion"];
+            session.Log(outlookVersion);
             if (outlookVersion != string.Empty)
             {
                 if (outlookVersion == "2010" || outlookVersion == "2007")
@@ -222,7 +219,7 @@ namespace InstallerFunctions
             {
                 return File.Exists(sPathName);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -258,7 +255,7 @@ namespace InstallerFunctions
 
                     // Add dependentAssembly
                     childNode = manifestDoc.CreateElement("dependentAssembly", manifestDoc.DocumentElement.NamespaceURI);
-                    dependencyNode.AppendChild((XmlNode)childNode);
+                    dependencyNode.AppendChild(childNode);
 
                     // Move focus down to next level
                     dependencyNode = childNode;

@@ -99,7 +99,7 @@ namespace InstallerFunctions
             }
             else
                 arch = KEY_WOW64_64KEY;
-            if (RegOpenKeyEx(RetRegHive(strArr[0]), otherKeys, 0, KEY_READ + arch, out hkResult) == (int)0)
+            if (RegOpenKeyEx(RetRegHive(strArr[0]), otherKeys, 0, KEY_READ + arch, out hkResult) == 0)
             {
                 return true;
             }
@@ -122,7 +122,7 @@ namespace InstallerFunctions
             string[] strArr = strKey.Split('\\');
             string otherKeys = strKey.Remove(0, strArr[0].Length + 1);
             int arch = (osBit == 32) ? KEY_WOW64_32KEY : KEY_WOW64_64KEY;
-            if (RegOpenKeyEx(RetRegHive(strArr[0]), otherKeys, 0, KEY_READ + arch, out hkResult) == (int)0)
+            if (RegOpenKeyEx(RetRegHive(strArr[0]), otherKeys, 0, KEY_READ + arch, out hkResult) == 0)
             {
                 StringBuilder strArray = new StringBuilder(100);
                 int totalSize = strArray.Capacity;

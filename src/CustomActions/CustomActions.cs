@@ -128,12 +128,12 @@ namespace InstallerFunctions
         {
             session.Log("Begin ModifyOutlookManifestInstall");
             bool isUpdateOutlookManifest = true; 
-            string updgradeOutlookManifest = session.CustomActionData["ModifyOutlookManifest"];
+            string modifyOutlookManifest = session.CustomActionData["ModifyOutlookManifest"];
             string outlookVersion = session.CustomActionData["OutlookVersion"];
 
-            session.Log(updgradeOutlookManifest);
+            session.Log(modifyOutlookManifest);
             session.Log(outlookVersion);
-            if (updgradeOutlookManifest.ToLower() == "false")
+            if (modifyOutlookManifest.ToLower() == "false")
             {
                 isUpdateOutlookManifest = false; 
             }
@@ -277,8 +277,8 @@ namespace InstallerFunctions
             }
             else
             {
-                string lookForThis = "microsoft.windows.common-controls";
-                string xpath = "//asmv1:dependentAssembly/asmv1:assemblyIdentity[translate(@name,'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')='" + lookForThis + "']";
+                string targetAssemblyNameToLookFor = "microsoft.windows.common-controls";
+                string xpath = "//asmv1:dependentAssembly/asmv1:assemblyIdentity[translate(@name,'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')='" + targetAssemblyNameToLookFor + "']";
                 XmlNodeList list = manifestDoc.SelectNodes(xpath, namespaceManager);
 
                 if (list.Count > 0)
@@ -288,12 +288,12 @@ namespace InstallerFunctions
                         string version = CustomActions.GetXmlNodeAttributeValue(node, "version", "");
                         if (version == "6.0.0.0" && (node.ParentNode.ParentNode.PreviousSibling as XmlComment)?.Value == MESSAGE_PREVIEW_COMMENT)
                         {
-                            XmlNode saveMe = node.ParentNode.ParentNode;
+                            XmlNode dependencyNode = node.ParentNode.ParentNode;
 
                             // Clear out the dependency node before removing it.
-                            saveMe.RemoveAll();
+                            dependencyNode.RemoveAll();
 
-                            manifestDoc.DocumentElement.RemoveChild(saveMe);
+                            manifestDoc.DocumentElement.RemoveChild(dependencyNode);
 
                             foreach (XmlNode aNode in manifestDoc.DocumentElement.ChildNodes)
                             {
@@ -321,8 +321,8 @@ namespace InstallerFunctions
                 regPermission.Assert();
                 try
                 {
-                    OPMRegistryOperations regKey_ = new OPMRegistryOperations();
-                    sRet = regKey_.RegFind(regKeyName, regKeyValueName, 32);
+                    OPMRegistryOperations registryOperations = new OPMRegistryOperations();
+                    sRet = registryOperations.RegFind(regKeyName, regKeyValueName, 32);
                 }
                 catch (Exception e)
                 {
@@ -333,8 +333,8 @@ namespace InstallerFunctions
                 {
                     try
                     {
-                        OPMRegistryOperations regKey_ = new OPMRegistryOperations();
-                        sRet = regKey_.RegFind(regKeyName, regKeyValueName, 64);
+                        OPMRegistryOperations registryOperations = new OPMRegistryOperations();
+                        sRet = registryOperations.RegFind(regKeyName, regKeyValueName, 64);
                     }
                     catch (Exception e)
                     {
@@ -353,9 +353,9 @@ namespace InstallerFunctions
 
         public static void SetXmlNodeAttributeValue(XmlNode node, string attributeName, string attributeValue)
         {
-            XmlAttribute versionAttribute = node.OwnerDocument.CreateAttribute(attributeName);
-            versionAttribute.Value = attributeValue;
-            node.Attributes.Append(versionAttribute);
+            XmlAttribute attribute = node.OwnerDocument.CreateAttribute(attributeName);
+            attribute.Value = attributeValue;
+            node.Attributes.Append(attribute);
         }
 
         public static string GetXmlNodeAttributeValue(XmlNode node, string attributeName, string defaultIfAttributeMissing)

@@ -124,11 +124,11 @@ namespace InstallerFunctions
             int arch = (osBit == 32) ? KEY_WOW64_32KEY : KEY_WOW64_64KEY;
             if (RegOpenKeyEx(RetRegHive(strArr[0]), otherKeys, 0, KEY_READ + arch, out hkResult) == 0)
             {
-                StringBuilder strArray = new StringBuilder(100);
-                int totalSize = strArray.Capacity;
+                StringBuilder valueData = new StringBuilder(100);
+                int totalSize = valueData.Capacity;
                 uint type;
-                RegQueryValueEx_DllImport(hkResult, strData, 0, out type, strArray, ref totalSize);
-                return strArray.ToString();
+                RegQueryValueEx_DllImport(hkResult, strData, 0, out type, valueData, ref totalSize);
+                return valueData.ToString();
             }
             return null;
         }
